@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using System.IO;
-using Microsoft.VisualBasic.FileIO;
 using System.Text;
 
 using Toolbox;
