@@ -497,7 +497,7 @@ namespace BrimeBex
                                 if (btr.Name.Substring(0, 1) != "*")
                                     if (!BdefDataCollection.ContainsKey(btr.Name))
                                     {
-                                        bool matched = Microsoft.VisualBasic.CompilerServices.LikeOperator.LikeString(btr.Name.ToUpper(), wcbname.Trim(), Microsoft.VisualBasic.CompareMethod.Text);
+                                        bool matched = wcbnames.Any(w => Microsoft.VisualBasic.CompilerServices.LikeOperator.LikeString(btr.Name.ToUpper(), w.Trim(), Microsoft.VisualBasic.CompareMethod.Text));
                                         if (matched)
                                             Log("Block found: " + btr.Name, false);
                                         var ACADBlock = new AcadBlock(btr, ACADDrawing);
