@@ -1992,7 +1992,7 @@ namespace BrimeBex
                     //EXCEL BLOCK NAME NOT MATCH - CATEGORIZED THIS ERROR
                     if (bref.EffectiveName.ToUpper() != MLeaderBlkName)
                     {
-                        msgBlkMismatch.Add(MLeaderBlkName + " - row " + id.ToString());
+                        msgBlkMismatch.Add(MLeaderBlkName + " - row " + (id + 1).ToString());
                         continue;
                     }
 
