@@ -172,6 +172,7 @@ namespace BrimeBex
             catch (Exception)
             {
                 HostApplicationServices.WorkingDatabase = db;
+                ulk.Restore();
                 return;
             }
             var defAttCollect = bref.AttributeCollection;
@@ -342,15 +343,15 @@ namespace BrimeBex
                                 var mt = attref2.MTextAttribute;
                                 mt.Location = attref2.Position; // To prevent  wrong position of mtext
                                 mt.Annotative = AnnotativeStates.False;
-                                attref2.MTextAttribute = mt;
                                 mt.ForceAnnoAllVisible = true;
                                 foreach (AnnotationScale c in CONTEXT)
                                 {
                                     if (bref.HasContext(c))
                                     {
-                                        attref2.MTextAttribute.AddContext(c);
+                                        mt.AddContext(c);
                                     }
                                 }
+                                attref2.MTextAttribute = mt;
 
                                 attref2.UpdateMTextAttribute();
                             }

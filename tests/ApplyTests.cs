@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -94,16 +95,17 @@ namespace FENROTOR.Tests
             Assert.Contains("tag=TAG_NO|text=D-902", Saved(a));
         }
 
-        /// <summary>A multi-line attribute keeps its lines; field and format cells are edited in the special editor</summary>
+        /// <summary>A multi-line attribute keeps its lines; field and format cells, of MLeaders too, are edited in the special editor</summary>
         [Fact]
         public void KeepsLinesFieldsAndFormatCodes()
         {
             string a = Dwg("a.dwg");
-            string b = Dwg("b.dwg", Plan.Replace(@"text=Line one\PLine two", @"text={\LLine one}\PLine two"));
-            Load("TITLE_BLOCK", a, b);
+            string b = Dwg("b.dwg", Plan.Replace(@"text=Line one\PLine two", @"text={\LLine one}\PLine two").Replace("a.71=R-12", @"a.71=R-%<\AcVar Filename>%"));
+            Load("TITLE_BLOCK;TAG_BUBBLE", a, b);
             Edit(Row("100", a).Cells["TITLE"], "First floor");
             EditSpecial(Row("100", a).Cells["FILE"], "Sheet %<\\AcVar Filename>%");
             EditSpecial(Row("100", b).Cells["NOTES"], "{\\LLine one}\nLine 2");
+            EditSpecial(Row("150", b).Cells["ROOM"], @"Room %<\AcVar Filename>%");
 
             Assert.True(Apply());
 
@@ -111,6 +113,22 @@ namespace FENROTOR.Tests
             Assert.Contains(@"tag=NOTES|text=Line one\PLine two", Saved(a));
             Assert.Matches(@"tag=FILE\|.*Sheet %<\\AcVar Filename>%", Saved(a));
             Assert.Contains(@"tag=NOTES|text={\LLine one}\PLine 2", Saved(b));
+            Assert.Contains(@"a.71=Room %<\AcVar Filename>%", Saved(b));
+        }
+
+        /// <summary>A reused drawing whose database is gone is opened again, and the applied changes are saved</summary>
+        [Fact]
+        public void ReusedDrawingWithDisposedDatabaseIsSaved()
+        {
+            string a = Dwg("a.dwg");
+            var db = new Database(false, true);
+            db.ReadDwgFile(a, FileShare.Read, true, "");
+            db.Dispose();
+            var dwg = BrimeBex.DwgData.LoadDrawing(a, new[] { "DOOR" }, false, false, false, null, new BrimeBex.AcadDrawing(db, null));
+            dwg.BdefDataCollection["DOOR"].BrefDatas.Single(r => r.handle.ToString() == "110").attDatas.Single(t => t.tag == "TAG_NO").SetValue("D-901", null);
+            string err = "";
+            dwg.Apply(false, ref err);
+            Assert.Contains("ATTRIB|h=111|owner=110|tag=TAG_NO|text=D-901", Saved(a));
         }
 
         [Fact]

@@ -52,12 +52,13 @@ namespace FENROTOR.Tests
             var doc = AcadApp.DocumentManager.Open(b, false);
             Load("TITLE_BLOCK;DOOR", a, b);
             DataGridViewCell tag = Row("110", a).Cells["TAG_NO"], fire = Row("110", a).Cells["FIRE_RATING"];
+            System.Action undo = () => typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { new KeyEventArgs(Keys.Control | Keys.Z) });
 
             Edit(tag, "X-1");
             Assert.Equal(Color.Yellow, tag.Style.BackColor);
             Edit(fire, "EI90");
             Assert.Equal("EI90", fire.Value);
-            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(grid, new object[] { new KeyEventArgs(Keys.Control | Keys.Z) });
+            undo();
             Assert.Equal("EI30", fire.Value);
             Menu("mnuItemRestore", tag);
             Assert.Equal("D-101", tag.Value);
@@ -67,6 +68,11 @@ namespace FENROTOR.Tests
             DataGridViewCell[] targets = { Row("100", b).Cells["FILE"], Row("100", b).Cells["TITLE"] };
             Menu("mnuItemPaste", targets);
             Assert.All(targets, c => Assert.Equal(Code, ((AttData)c.Tag).editedmtextcode));
+            Menu("mnuItemCopy", Row("100", a).Cells["TITLE"]);
+            Menu("mnuItemPaste", Row("100", a).Cells["FILE"]);
+            Menu("mnuItemRestore", Row("100", a).Cells["FILE"]);
+            undo();
+            Assert.Equal("Ground floor", Row("100", a).Cells["FILE"].Value);
             using (Answer(f => f.Text == "Select An Option", f => Click(f, "button1")))
                 Assert.True(sheet.Apply());
             using (var tr = doc.Database.TransactionManager.StartTransaction())
@@ -77,6 +83,24 @@ namespace FENROTOR.Tests
                     Assert.Equal(Code, att.getTextWithFieldCodes());
                     Assert.Equal("b.dwg", att.TextString);
                 }
+            Assert.Contains("ATTRIB|h=103|owner=100|tag=FILE|text=Ground floor", Saved(a));
+        }
+
+        /// <summary>On a grid that lets the user add rows, the filter neither hides nor counts the new row</summary>
+        [Fact]
+        public void FilterLeavesOutTheNewRow()
+        {
+            var grid2 = new DataGridView { AllowUserToAddRows = true };
+            form.Controls.Add(grid2);
+            var sheet2 = new Toolbox.datagridSpreadsheet(grid2);
+            grid2.Columns.Add("NAME", "Name");
+            grid2.Rows.Add("DOOR");
+            grid2.Rows.Add("WINDOW");
+            sheet2.SetFilter();
+            grid2.Rows[0].Cells[0].Value = "D*";
+            sheet2.RunFilter(null);
+            int visible = 0, hidden = 0;
+            Assert.Equal("1 of 2 rows shown", sheet2.FilterStatus(ref visible, ref hidden));
         }
     }
 }

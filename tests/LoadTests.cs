@@ -30,6 +30,7 @@ namespace FENROTOR.Tests
             Assert.Equal("(Model)", Row("110", a).Cells["*Layout Name"].Value);
             Assert.Equal("a", Row("110", a).Cells["*Drawing Name"].Value);
             Assert.Equal("Not found", logSum["missing.dwg"]);
+            Assert.Equal(new[] { "DOOR", "WINDOW" }, sheet.AllMatchedBdefNames().OrderBy(n => n));
         }
 
         /// <summary>Texts of the message boxes shown (and closed) while the action runs</summary>

@@ -253,7 +253,7 @@ namespace Toolbox
             {
                 foreach (DataGridViewRow row in rows ?? DataGridView.Rows.Cast<DataGridViewRow>().ToList())
                 {
-                    if (row == filterrow || row.DataGridView != DataGridView)
+                    if (row == filterrow || row.IsNewRow || row.DataGridView != DataGridView)
                         continue;
                     bool show = true;
                     foreach (DataGridViewCell f in filterrow.Cells)
@@ -294,7 +294,7 @@ namespace Toolbox
             hidden = 0;
             foreach (DataGridViewRow row in DataGridView.Rows)
             {
-                if (row == filterrow)
+                if (row == filterrow || row.IsNewRow)
                     continue;
                 if (row.Visible)
                     visible++;

@@ -119,7 +119,8 @@ namespace BrimeBex
             {
                 cap = cell.Value.ToString();
             }
-            this.SetValue(cap, editedmtextcode);
+            //the loaded code no longer belongs to a value put over it
+            this.SetValue(cap, cap == Value || editedmtextcode != mtextCode ? editedmtextcode : null);
         }
 
         public virtual void LoadToCell(DataGridViewCell cell, DataGridViewCellStyle style_cellhasformatorfield)
@@ -299,8 +300,9 @@ namespace BrimeBex
             prompt = attdef.Prompt;
             mValue = textstring;
             mtextCode = textcodestring;
-            hasFields = AcadAttributeCommons.TextStringHasFormat(this.mtextCode);
-            if (!hasFields)
+            hasFields = AcadAttributeCommons.TextStringHasFields(this.mtextCode);
+            hasformat = AcadAttributeCommons.TextStringHasFormat(this.mtextCode);
+            if (!hasFields && !hasformat)
             {
                 mtextCode = null;
             }

@@ -72,6 +72,8 @@ namespace BrimeBex
             {
                 docLock = mDwg.Document.LockDocument();
             }
+            try
+            {
 
                 blktbl = mDwg.Blocks(OpenMode.ForWrite);
                 blk = (BlockTableRecord)tran.GetObject(blktbl[BlockName], OpenMode.ForRead);
@@ -113,12 +115,12 @@ namespace BrimeBex
 
                     if (brefD != null)
                     {
-                        if (brefD.attDatasSynced.Count == 0)
+                        if (!brefD.attDatasSynced.Exists(a => !a.IsPositionOrDynProp))
                         { zeroattRefDatas = true; }
 
                         if (parent.quickScan == true)
                         {
-                            if (brefD.attDatas.Count == 0 && zeroattRefDatas == true && zero_check >=0 )
+                            if (!brefD.attDatas.Exists(a => !a.IsPositionOrDynProp) && zeroattRefDatas == true && zero_check >=0 )
                             {
                                 zero_check++;
                                 if (zero_check >= 10)
@@ -145,8 +147,11 @@ namespace BrimeBex
                 }
             }
             this.BrefDatas.Sort(new AttributeEditing.BrefLayoutComparer());
-
+            }
+            finally
+            {
             if (docLock != null) { docLock.Dispose(); }
+            }
             
 
         }

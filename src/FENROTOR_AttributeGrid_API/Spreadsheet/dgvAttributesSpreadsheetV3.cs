@@ -786,12 +786,12 @@ namespace BrimeBex
                             DataGridViewColumn col = DataGridView.Columns[c];
                             if (col != null)
                             {
+                                col.Visible = x > 0;
                                 if (col.Name.StartsWith("*"))
                                 {
                                     col.Visible = true;
                                 }
                                 col.Width = Math.Abs(x);
-                                col.Visible = x > 0;
                             }
                         }
                         else
@@ -1682,7 +1682,7 @@ namespace BrimeBex
             SelectedRows(cols);
             foreach (DataGridViewColumn col in cols)
             {
-                if (!(col.HeaderText.StartsWith("*")))
+                if (!(col.Name.StartsWith("*")))
                     col.Visible = false;
                 else
                     this.logHandler("Key columns are always visible.", true);
@@ -1893,6 +1893,8 @@ namespace BrimeBex
             }
             AttData atttarget = (AttData)targetcell.Tag;
             targetcell.Value = sourcecell.Value;
+            //Hightlight copied cell
+            ZebraThis(targetcell);
             if (attsource != null)
             {
                 atttarget.editedmtextcode = attsource.editedmtextcode;
@@ -1905,9 +1907,6 @@ namespace BrimeBex
             {
                 atttarget.editedmtextcode = sourcecell.Value as string;
             }
-
-            //Hightlight copied cell
-            ZebraThis(targetcell);
         }
 
         public void LoadSelection(SelectionSet ssBrefs)
@@ -2140,7 +2139,7 @@ namespace BrimeBex
                 _errormsg.Append("Row(s) in Excel where found block doesn't match Block Name column:" + Environment.NewLine);
                 _errormsg.Append("----------" + Environment.NewLine);
                 foreach (var err in blkMismatches)
-                    _errormsg.Append(err);
+                    _errormsg.Append(err + " ; ");
                 _errormsg.Append(Environment.NewLine);
                 _errormsg.Append(Environment.NewLine);
             }

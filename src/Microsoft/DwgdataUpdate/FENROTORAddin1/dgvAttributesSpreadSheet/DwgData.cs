@@ -266,7 +266,8 @@ namespace BrimeBex
             OpenDwgFileIfClosed();
             if (errorOpen) return;
 
-
+            try
+            {
             if (BdefDataCollection == null)
                 FindBdefs(wcbnames);
 
@@ -306,8 +307,12 @@ namespace BrimeBex
                         }
                 }
             }
+            }
+            finally
+            {
             string gm="";
             SaveAndCloseDwgFile(ref gm,false);
+            }
         }
 
         private void FindMleaderBlockReferneces(ObjectId [] ss_objIds = null)
@@ -369,6 +374,7 @@ namespace BrimeBex
             if (attributeIds != null && attributeIds.Count > 0)
             { 
                 BlockTableRecord block = tr.GetObject(blockId, OpenMode.ForRead) as BlockTableRecord;
+                if (!BdefDataCollection.ContainsKey(block.Name)) return;
                 var mleaderBref = new BrefData(BdefDataCollection[block.Name], mLeader, attributeIds, attributeStrings, tr, promptStrings);
                 mleaderBrefs.Add(mleaderBref);
             }
@@ -384,6 +390,7 @@ namespace BrimeBex
                 {
                     mDb = null;
                     mDoc = null;
+                    reUseDwg = null;
                 }
             }
             if (mDb !=null) return;
@@ -974,7 +981,7 @@ namespace BrimeBex
                         var attdef = (Autodesk.AutoCAD.DatabaseServices.AttributeDefinition)Commons2.Handent(asdata.handle.ToString(), ACADDrawing);
                         mleader = (Autodesk.AutoCAD.DatabaseServices.MLeader)tr.GetObject(mleader.ObjectId, OpenMode.ForWrite);
                         var attref = mleader.GetBlockAttribute(attdef.ObjectId);
-                        AcadAttributeCommons.SetTextForAttribute(attref, asdata.Value, tr, true);
+                        AcadAttributeCommons.SetTextForAttribute(attref, asdata.editedmtextcode ?? asdata.Value, tr, true);
                         mleader.SetBlockAttribute(attdef.ObjectId, attref);
                         asdata.ChangeApplied();
                     }
@@ -1020,6 +1027,7 @@ namespace BrimeBex
             List<string> allmatchedBdefnames = new List<string>();
             foreach (DwgData dwgData0 in DwgDataCollection.Values)
             {
+                if (!dwgData0.errorOpen)
                 foreach (BdefData bdefdata in dwgData0.BdefDataCollection.Values)
                 {
                     if (bdefdata.matched)
