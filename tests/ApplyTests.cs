@@ -61,7 +61,7 @@ namespace FENROTOR.Tests
             Assert.Equal(Plan, Saved(b));
         }
 
-        /// <summary>No document: refused; hidden rows: cancel writes nothing, cmdOK visible rows only, button1 all</summary>
+        /// <summary>No document: refused; hidden rows: cancel writes nothing, cmdOK visible rows only, cmdApplyAll all</summary>
         [Fact]
         public void RefusesWithoutDocumentAndAsksAboutHiddenRows()
         {
@@ -91,7 +91,7 @@ namespace FENROTOR.Tests
             Assert.Contains("tag=TAG_NO|text=D-901", Saved(a));
             Assert.Contains("tag=TAG_NO|text=D-102", Saved(a));
 
-            Assert.True(Apply("button1"));
+            Assert.True(Apply("cmdApplyAll"));
             Assert.Contains("tag=TAG_NO|text=D-902", Saved(a));
         }
 

@@ -40,7 +40,7 @@ namespace FENROTOR.Tests
             Assert.Equal(900.0, Pick(Row("140").Cells["~#WIDTH"], 1000.0));
             Assert.Equal("Single", Pick(Row("140").Cells["~#TYPE"], "Double"));
             Assert.Equal("Double", Text("140", "~#TYPE"));
-            using (Answer(f => f.Text == "Select An Option", f => Click(f, "button1")))
+            using (Answer(f => f.Text == "Select An Option", f => Click(f, "cmdApplyAll")))
                 Assert.True(sheet.Apply());
 
             string saved = Saved(a);

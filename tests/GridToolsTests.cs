@@ -73,7 +73,7 @@ namespace FENROTOR.Tests
             Menu("mnuItemRestore", Row("100", a).Cells["FILE"]);
             undo();
             Assert.Equal("Ground floor", Row("100", a).Cells["FILE"].Value);
-            using (Answer(f => f.Text == "Select An Option", f => Click(f, "button1")))
+            using (Answer(f => f.Text == "Select An Option", f => Click(f, "cmdApplyAll")))
                 Assert.True(sheet.Apply());
             using (var tr = doc.Database.TransactionManager.StartTransaction())
                 foreach (long h in new long[] { 0x101, 0x103 })

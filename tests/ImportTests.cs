@@ -39,7 +39,7 @@ namespace FENROTOR.Tests
             Assert.Contains("3 ; ", msg);
             Assert.Contains("DOOR - row 4", msg);
             Assert.Contains("COLOR", msg);
-            using (Answer(f => f.Text == "Select An Option", f => Click(f, "button1")))
+            using (Answer(f => f.Text == "Select An Option", f => Click(f, "cmdApplyAll")))
                 Assert.True(sheet.Apply());
             Assert.Contains("ATTRIB|h=111|owner=110|tag=TAG_NO|text=D-999|", Saved(a));
             Assert.Contains("ATTRIB|h=112|owner=110|tag=FIRE_RATING|text=EI90|", Saved(a));
@@ -60,7 +60,7 @@ namespace FENROTOR.Tests
             Assert.Contains(log, l => l == "Error when load Drawing: " + other);
             Assert.Contains("2 block(s) in Excel data found.", log);
             Assert.Contains("4 ; ", msg);
-            using (Answer(f => f.Text == "Select An Option", f => Click(f, "button1")))
+            using (Answer(f => f.Text == "Select An Option", f => Click(f, "cmdApplyAll")))
                 Assert.True(sheet.Apply());
             Assert.Contains("INSERT|h=140|owner=20|block=62|pos=310,0,0|p.Width=1000|p.Type=Single", Saved(a));
             Assert.Contains("MLEADER|h=150|owner=20|block=70|a.71=R-99", Saved(a));

@@ -14,7 +14,7 @@ namespace AttributeEditing
         private Button cmdCancel;
         private Button cmdOK;
         private Label lbNote;
-        private Label label1;
+        private Label lbHint;
         private string fieldStart;
         private string fieldEnd;
         public AttributeEditorForm()
@@ -24,12 +24,12 @@ namespace AttributeEditing
             fieldEnd = ">%";
         }
 
-        public DialogResult EditAttribute(string c, AttData e, Form x)
+        public DialogResult EditAttribute(string text, AttData att, Form owner)
         {
-            attData = e;
-            string y = BrimeBex.AcadAttributeCommons.NormalizeNewlines(c);
-            rtbMText.Text = y.Replace("\\P", "\n");
-            if (!e.isMultilines)
+            attData = att;
+            string normalized = BrimeBex.AcadAttributeCommons.NormalizeNewlines(text);
+            rtbMText.Text = normalized.Replace("\\P", "\n");
+            if (!att.isMultilines)
             {
                 base.Height = base.MinimumSize.Height;
             }
@@ -38,9 +38,9 @@ namespace AttributeEditing
                 base.Height = base.MaximumSize.Height;
             }
             rtbMText.Multiline = true;
-            rtbMText.AcceptsTab = e.isMultilines;
-            bool hasFields = BrimeBex.AcadAttributeCommons.TextStringHasFields(c);
-            bool hasFormat = BrimeBex.AcadAttributeCommons.TextStringHasFormat(c);
+            rtbMText.AcceptsTab = att.isMultilines;
+            bool hasFields = BrimeBex.AcadAttributeCommons.TextStringHasFields(text);
+            bool hasFormat = BrimeBex.AcadAttributeCommons.TextStringHasFormat(text);
             if (hasFields & hasFormat)
             {
                 lbNote.Text = "Warning! Attribute contains MTEXT formatting code and fields.";
@@ -53,7 +53,7 @@ namespace AttributeEditing
             {
                 lbNote.Text = "Warning! Attribute contains MTEXT formatting code.";
             }
-            return base.ShowDialog(x);
+            return base.ShowDialog(owner);
         }
 
         public string GetEditedText()
@@ -61,13 +61,13 @@ namespace AttributeEditing
             return rtbMText.Text;
         }
 
-        private void OkButton_Click(object c, EventArgs e)
+        private void OkButton_Click(object sender, EventArgs e)
         {
             base.DialogResult = DialogResult.OK;
             base.Close();
         }
 
-        private void CancelButton_Click(object c, EventArgs e)
+        private void CancelButton_Click(object sender, EventArgs e)
         {
             base.DialogResult = DialogResult.Cancel;
             base.Close();
@@ -88,7 +88,7 @@ namespace AttributeEditing
             cmdCancel = new Button();
             cmdOK = new Button();
             lbNote = new Label();
-            label1 = new Label();
+            lbHint = new Label();
             base.SuspendLayout();
             rtbMText.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             rtbMText.Font = new Font("Microsoft Sans Serif", 9f, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
@@ -123,18 +123,18 @@ namespace AttributeEditing
             lbNote.Size = new Size(33, 13);
             lbNote.TabIndex = 5;
             lbNote.Text = "Note:";
-            label1.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            label1.Location = new Point(12, 132);
-            label1.Name = "label1";
-            label1.Size = new Size(410, 39);
-            label1.TabIndex = 6;
-            label1.Text = "Formating code and field code need to be added and edited manually with care.\r\nIf done incorrectly, formatting and fields may be lost  after pressing Apply.";
+            lbHint.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            lbHint.Location = new Point(12, 132);
+            lbHint.Name = "lbHint";
+            lbHint.Size = new Size(410, 39);
+            lbHint.TabIndex = 6;
+            lbHint.Text = "Formating code and field code need to be added and edited manually with care.\r\nIf done incorrectly, formatting and fields may be lost  after pressing Apply.";
             base.AcceptButton = cmdOK;
             base.AutoScaleDimensions = new SizeF(6f, 13f);
             base.AutoScaleMode = AutoScaleMode.Font;
             base.CancelButton = cmdCancel;
             base.ClientSize = new Size(434, 211);
-            base.Controls.Add(label1);
+            base.Controls.Add(lbHint);
             base.Controls.Add(lbNote);
             base.Controls.Add(cmdOK);
             base.Controls.Add(cmdCancel);

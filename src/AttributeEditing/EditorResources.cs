@@ -19,15 +19,12 @@ namespace AttributeEditing
         {
             get
             {
-                object obj = resourceMan;
-                if (obj == null)
+                if (resourceMan == null)
                 {
-                    ResourceManager resourceManager = new ResourceManager("A.b", (typeof(EditorResources)).Assembly);
-                    resourceMan = resourceManager;
-                    obj = resourceManager;
+                    resourceMan = new ResourceManager("A.b", typeof(EditorResources).Assembly);
                 }
 
-                return (ResourceManager)obj;
+                return resourceMan;
             }
         }
 

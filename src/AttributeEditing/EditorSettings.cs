@@ -48,7 +48,7 @@ namespace AttributeEditing
 
         static EditorSettings()
         {
-            defaultInstance = (EditorSettings)(SettingsBase.Synchronized(new EditorSettings()));
+            defaultInstance = (EditorSettings)SettingsBase.Synchronized(new EditorSettings());
         }
     }
 }

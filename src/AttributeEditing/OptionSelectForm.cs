@@ -10,25 +10,25 @@ namespace AttributeEditing
         private IContainer components;
         private Button cmdCancel;
         private Button cmdOK;
-        private Button button1;
+        private Button cmdApplyAll;
         public OptionSelectForm()
         {
             InitializeComponent();
         }
 
-        private void CancelButton_Click(object c, EventArgs e)
+        private void CancelButton_Click(object sender, EventArgs e)
         {
             base.DialogResult = DialogResult.Cancel;
             Hide();
         }
 
-        private void ApplyVisibleButton_Click(object c, EventArgs e)
+        private void ApplyVisibleButton_Click(object sender, EventArgs e)
         {
             base.DialogResult = DialogResult.Yes;
             Hide();
         }
 
-        private void ApplyAllButton_Click(object c, EventArgs e)
+        private void ApplyAllButton_Click(object sender, EventArgs e)
         {
             base.DialogResult = DialogResult.No;
             Hide();
@@ -48,7 +48,7 @@ namespace AttributeEditing
         {
             cmdCancel = new Button();
             cmdOK = new Button();
-            button1 = new Button();
+            cmdApplyAll = new Button();
             base.SuspendLayout();
             cmdCancel.DialogResult = DialogResult.Cancel;
             cmdCancel.Location = new Point(308, 61);
@@ -65,19 +65,19 @@ namespace AttributeEditing
             cmdOK.Text = "Apply changes in visible cells";
             cmdOK.UseVisualStyleBackColor = true;
             cmdOK.Click += new EventHandler(ApplyVisibleButton_Click);
-            button1.Location = new Point(190, 12);
-            button1.Name = "button1";
-            button1.Size = new Size(209, 43);
-            button1.TabIndex = 1;
-            button1.Text = "Apply changes in all cells (including hidden rows and columns)";
-            button1.UseVisualStyleBackColor = true;
-            button1.Click += new EventHandler(ApplyAllButton_Click);
+            cmdApplyAll.Location = new Point(190, 12);
+            cmdApplyAll.Name = "cmdApplyAll";
+            cmdApplyAll.Size = new Size(209, 43);
+            cmdApplyAll.TabIndex = 1;
+            cmdApplyAll.Text = "Apply changes in all cells (including hidden rows and columns)";
+            cmdApplyAll.UseVisualStyleBackColor = true;
+            cmdApplyAll.Click += new EventHandler(ApplyAllButton_Click);
             base.AcceptButton = cmdOK;
             base.AutoScaleDimensions = new SizeF(6f, 13f);
             base.AutoScaleMode = AutoScaleMode.Font;
             base.CancelButton = cmdCancel;
             base.ClientSize = new Size(411, 108);
-            base.Controls.Add(button1);
+            base.Controls.Add(cmdApplyAll);
             base.Controls.Add(cmdCancel);
             base.Controls.Add(cmdOK);
             base.FormBorderStyle = FormBorderStyle.FixedDialog;
