@@ -15,12 +15,12 @@ namespace BrimeBex
         public static event Logging Log;
         public static void LoadFromSpreadSheet(dgvAttributesSpreadsheet dgv,bool visibleonly = false)
         {
-            foreach(DwgData economatch in DwgDataCollection.Values) {
-                economatch.DwgData2(dgv, visibleonly);
+            foreach(DwgData dwgdata in DwgDataCollection.Values) {
+                dwgdata.LoadFromSpreadSheetRows(dgv, visibleonly);
             }
 
         }
-        private  void DwgData2(dgvAttributesSpreadsheet dgv,bool visibleonly = true)
+        private  void LoadFromSpreadSheetRows(dgvAttributesSpreadsheet dgv,bool visibleonly = true)
         {
             if (errorOpen) return;
             foreach (BdefData bdefdata in BdefDataCollection.Values)
@@ -45,7 +45,7 @@ namespace BrimeBex
                                                 if (row0.Cells["*Handle Text"].Tag != brefdata) continue;
                                                 row = row0;
                                                 break;
-                                            } else  if (rowhandle == brefdata.handle.ToString() && row0.Cells[1].Tag.ToString() == dwgPath)
+                                            } else  if (rowhandle == brefdata.handle.ToString() && row0.Cells["*Drawing Name"].Tag.ToString() == dwgPath)
                                             {
                                                 row = row0;
                                                 break;
@@ -201,7 +201,7 @@ namespace BrimeBex
 
         private static bool DwgData_Event_Initialized = false;
 
-        private static void LogToDrawingQueue(string dwgpath, bool v)
+        private static void LogToDrawingQueue(string logtext, bool critical)
         {
             
          }
@@ -217,32 +217,32 @@ namespace BrimeBex
             bool isMatchAll = false;
             if (BdefDataCollection != null)
             {
-                foreach (BdefData BdefData0 in BdefDataCollection.Values)
+                foreach (BdefData bdefdata in BdefDataCollection.Values)
                 { 
                     foreach (string wcbname in wcbnames)
                     { 
                         if (wcbname.Contains("*"))
                         {
-                            if (BdefData0.EffectiveName.ToUpper().Trim().Contains(wcbname.Replace("*", "").ToUpper().Trim()))
+                            if (bdefdata.EffectiveName.ToUpper().Trim().Contains(wcbname.Replace("*", "").ToUpper().Trim()))
                             {
                                 isMatchDone = true;
-                                BdefData0.matched = true;
-                                if (BdefData0.BrefDatas == null)
+                                bdefdata.matched = true;
+                                if (bdefdata.BrefDatas == null)
                                     isMatchAll = true;
                                 break;
                             } else
-                                BdefData0.matched = false;
+                                bdefdata.matched = false;
                         } else
                         {
-                            if (BdefData0.EffectiveName.Equals(wcbname,StringComparison.InvariantCultureIgnoreCase))
+                            if (bdefdata.EffectiveName.Equals(wcbname,StringComparison.InvariantCultureIgnoreCase))
                             {
                                 isMatchDone = true;
-                                BdefData0.matched = true;
-                                if (BdefData0.BrefDatas == null)
+                                bdefdata.matched = true;
+                                if (bdefdata.BrefDatas == null)
                                     isMatchAll = true;
                                 break;
                             } else
-                                BdefData0.matched = false;
+                                bdefdata.matched = false;
                         }
                     }
                 }
@@ -250,10 +250,10 @@ namespace BrimeBex
                     if (wcbnames.First().Equals("*"))
                     {
                         isMatchDone = true;
-                        foreach (BdefData BdefData0 in BdefDataCollection.Values)
+                        foreach (BdefData bdefdata in BdefDataCollection.Values)
                         {
-                            BdefData0.matched = true;
-                            if (BdefData0.BrefDatas == null)
+                            bdefdata.matched = true;
+                            if (bdefdata.BrefDatas == null)
                                 isMatchAll = true;
                         }
                     }
@@ -282,27 +282,27 @@ namespace BrimeBex
                 AcadDrawing ACADDrawing = new AcadDrawing(mDb, tr);
                 if (searchMleader && mleaderBrefs == null)
                         FindMleaderBlockReferneces(ss_objIds);
-                foreach (BdefData BdefData0 in BdefDataCollection.Values)
+                foreach (BdefData bdefdata in BdefDataCollection.Values)
                 {
                     if (dgvAttributesSpreadsheet.Canceled) break;
-                    if (BdefData0.matched)
-                        if (BdefData0.BrefDatas == null)
+                    if (bdefdata.matched)
+                        if (bdefdata.BrefDatas == null)
                         {
                             try
                             {
-                                BdefData0.InitBrefs(ACADDrawing, ss_objIds);
+                                bdefdata.InitBrefs(ACADDrawing, ss_objIds);
                                 if (searchMleader)
                                 {
                                     foreach (BrefData mleaderBref in mleaderBrefs)
                                     {
-                                        if (mleaderBref.parent == BdefData0)
-                                            BdefData0.AddBref(mleaderBref);
+                                        if (mleaderBref.parent == bdefdata)
+                                            bdefdata.AddBref(mleaderBref);
                                     }
                                 }
                             }
                             catch
                             {
-                                Log("Error when finding insert blocks of " + BdefData0.EffectiveName, false);
+                                Log("Error when finding insert blocks of " + bdefdata.EffectiveName, false);
                             }
                         }
                 }
@@ -595,24 +595,24 @@ namespace BrimeBex
             using (tr)
             {
                 AcadDrawing ACADDrawing = new AcadDrawing(mDb, tr);
-                foreach (BdefData BdefData0 in BdefDataCollection.Values)
+                foreach (BdefData bdefdata in BdefDataCollection.Values)
                 {
-                    if (BdefData0.matched)
-                        if (BdefData0.BrefDatas != null)
-                            if (BdefData0.BrefDatas.Count > 0)
+                    if (bdefdata.matched)
+                        if (bdefdata.BrefDatas != null)
+                            if (bdefdata.BrefDatas.Count > 0)
                             {
                                 try
                                 {
                                     try
                                     {
-                                        BdefData0.ReInit(ACADDrawing);
+                                        bdefdata.ReInit(ACADDrawing);
                                     }
                                     catch
                                     {
                                         Log("Can not find orignal block definition. Drawing might has been changed, and needs to be reloaded.", true);
                                         break; 
                                     }
-                                    foreach (BrefData brefdata in BdefData0.BrefDatas)
+                                    foreach (BrefData brefdata in bdefdata.BrefDatas)
                                         ApplyChangesToAttributes(brefdata, ATTSYNC, ACADDrawing, tr, unlockLayer);
                                 }
                                 catch
@@ -666,13 +666,13 @@ namespace BrimeBex
             using (tr)
             {
                 var ACADDrawing = new AcadDrawing(mDb, tr);
-                foreach (BdefData BdefData0 in BdefDataCollection.Values)
+                foreach (BdefData bdefdata in BdefDataCollection.Values)
                 {
-                    if (BdefData0.matched)
-                        if (BdefData0.BrefDatas != null)
-                            if (BdefData0.BrefDatas.Count > 0)
+                    if (bdefdata.matched)
+                        if (bdefdata.BrefDatas != null)
+                            if (bdefdata.BrefDatas.Count > 0)
                             {
-                                    foreach (BrefData brefdata in BdefData0.BrefDatas)
+                                    foreach (BrefData brefdata in bdefdata.BrefDatas)
                                     {
                                         List<AttData> attDatas;
                                         if (ATTSYNC)
@@ -843,7 +843,7 @@ namespace BrimeBex
             } else
             {
 #pragma warning disable CA1416
-                expr = ((DBText)attribute).getTextWithFieldCodes();
+                expr = attribute.getTextWithFieldCodes();
             }
             return AcadAttributeCommons.TextStringHasFields(expr) | isMText;
          }
@@ -870,7 +870,7 @@ namespace BrimeBex
                                         if (block.Attributes.ContainsKey(attribute.Tag))
                                         {
 #pragma warning disable CA1416
-                                            ((DBText)attribute).TextString = block.Attributes[attribute.Tag];
+                                            attribute.TextString = block.Attributes[attribute.Tag];
                                         }
                                 } 
                             }
@@ -888,7 +888,7 @@ namespace BrimeBex
         }
         private void ApplyChangesToAttributes(BrefData brefdata, bool ATTSYNC, AcadDrawing ACADDrawing, Transaction tr, UnlockLayer unlockLayer)
         {
-            BdefData BdefData0 = brefdata.parent;
+            BdefData bdefdata = brefdata.parent;
             List<AttData> attDatas;
             if (ATTSYNC)
                 attDatas = brefdata.attDatasSynced;
@@ -932,13 +932,13 @@ namespace BrimeBex
             if (bref != null)
             {
                 AcadBlockReference ACADBref = new AcadBlockReference(bref, ACADDrawing);
-                var brefdataNew = new BrefData(BdefData0, ACADBref, true);
+                var brefdataNew = new BrefData(bdefdata, ACADBref, true);
                 if (ATTSYNC)
                 {
                     var blockTable = ACADDrawing.Blocks();
                     var blockDef = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)tr.GetObject(blockTable[bref.Name], OpenMode.ForWrite);
                     AcadAttributeCommons.AttributesSYNC(blockDef, bref, tr, false);
-                    brefdataNew = new BrefData(BdefData0, new AcadBlockReference(bref, ACADDrawing), true);
+                    brefdataNew = new BrefData(bdefdata, new AcadBlockReference(bref, ACADDrawing), true);
                 }
                 bool updateDyanmicPropsOnLoad = false;
                 foreach (AttData asdata in attDatas)
@@ -996,9 +996,9 @@ namespace BrimeBex
         public int BdefCount()
         {
             int count = 0;
-            foreach (BdefData BdefData0 in BdefDataCollection.Values)
-                if (BdefData0.matched)
-                    if (BdefData0.BlockName.Substring(0, 1) != "*") count += 1;
+            foreach (BdefData bdefdata in BdefDataCollection.Values)
+                if (bdefdata.matched)
+                    if (bdefdata.BlockName.Substring(0, 1) != "*") count += 1;
             return count;
         }
 
@@ -1006,10 +1006,10 @@ namespace BrimeBex
         {
             if (errorOpen) return 0;
             int count = 0;
-            foreach (BdefData BdefData0 in BdefDataCollection.Values)
-                if (BdefData0.matched)
-                    if (BdefData0.BrefDatas != null)
-                        foreach (BrefData brdata in BdefData0.BrefDatas)
+            foreach (BdefData bdefdata in BdefDataCollection.Values)
+                if (bdefdata.matched)
+                    if (bdefdata.BrefDatas != null)
+                        foreach (BrefData brdata in bdefdata.BrefDatas)
                         {
                             if (ATTSYNC && !brdata.HasSource())
                             {
@@ -1025,10 +1025,10 @@ namespace BrimeBex
         public static List<string> AllMatchedBdefNames()
         {
             List<string> allmatchedBdefnames = new List<string>();
-            foreach (DwgData dwgData0 in DwgDataCollection.Values)
+            foreach (DwgData dwgdata in DwgDataCollection.Values)
             {
-                if (!dwgData0.errorOpen)
-                foreach (BdefData bdefdata in dwgData0.BdefDataCollection.Values)
+                if (!dwgdata.errorOpen)
+                foreach (BdefData bdefdata in dwgdata.BdefDataCollection.Values)
                 {
                     if (bdefdata.matched)
                         if (bdefdata.BlockName.Substring(0, 1) != "*")
@@ -1045,9 +1045,9 @@ namespace BrimeBex
         public static List<string> GetDwgPaths()
         {
             List<string> dwgpathlist = new List<string>();
-            foreach (DwgData dwgData0 in DwgDataCollection.Values)
+            foreach (DwgData dwgdata in DwgDataCollection.Values)
             {
-                dwgpathlist.Add(dwgData0.dwgPath);
+                dwgpathlist.Add(dwgdata.dwgPath);
             }
             return dwgpathlist;
         }
@@ -1060,10 +1060,10 @@ namespace BrimeBex
         {
             AddDefaultColumn(ref tags, ref prompts);
             long matchCount = 0;
-            foreach (DwgData dwgData0 in DwgDataCollection.Values)
+            foreach (DwgData dwgdata in DwgDataCollection.Values)
             {
-                if (!dwgData0.errorOpen)
-                    foreach (BdefData bdefdata in dwgData0.BdefDataCollection.Values)
+                if (!dwgdata.errorOpen)
+                    foreach (BdefData bdefdata in dwgdata.BdefDataCollection.Values)
                     {
                         if (bdefdata.matched)
                             if (bdefdata.BrefDatas != null)
@@ -1118,7 +1118,7 @@ namespace BrimeBex
 
         public IEnumerator GetEnumerator()
         {
-            return ((IEnumerable)this.BdefDataCollection.Values).GetEnumerator();
+            return this.BdefDataCollection.Values.GetEnumerator();
         }
 
         public static Dictionary<string, DwgData> DwgDataCollection = new Dictionary<string, DwgData>();
