@@ -112,21 +112,19 @@ namespace BrimeBex
 
         public virtual void LoadFromCell(DataGridViewCell cell)
         {
-            string cap;
+            string text;
             if (cell.Value == null)
-            { cap = ""; }
+            { text = ""; }
             else
             {
-                cap = cell.Value.ToString();
+                text = cell.Value.ToString();
             }
             //the loaded code no longer belongs to a value put over it
-            this.SetValue(cap, cap == Value || editedmtextcode != mtextCode ? editedmtextcode : null);
+            this.SetValue(text, text == Value || editedmtextcode != mtextCode ? editedmtextcode : null);
         }
 
         public virtual void LoadToCell(DataGridViewCell cell, DataGridViewCellStyle style_cellhasformatorfield)
         {
-            bool b1 = AllowedValues != null;
-            bool b2 = b1 && AllowedValues.Count > 0;
             cell.Value = this.Value;
             cell.Tag = this;
             this.mCell = cell;
@@ -152,10 +150,10 @@ namespace BrimeBex
             if (string.IsNullOrEmpty(textcode))
             { textcode = value; }
 
-            var b2 = AcadAttributeCommons.TextStringHasFields(textcode);
+            var withFields = AcadAttributeCommons.TextStringHasFields(textcode);
             var withFormat = AcadAttributeCommons.TextStringHasFormat(textcode);
 
-            if (!b2 && !withFormat)
+            if (!withFields && !withFormat)
             { textcode = null; }
 
             this.editedmtextcode = textcode;
@@ -192,10 +190,10 @@ namespace BrimeBex
         {
             Transaction tran = mDwg.Transaction;
 
-            AttributeReference db = (AttributeReference)Commons2.Handent(att2.handle.ToString(), mDwg);
+            AttributeReference attref = (AttributeReference)Commons2.Handent(att2.handle.ToString(), mDwg);
 
-            unlockL.Unlock(db, tran);
-            db.UpgradeOpen();
+            unlockL.Unlock(attref, tran);
+            attref.UpgradeOpen();
 
             string str = Value;
             if (editedmtextcode != null) { str = editedmtextcode; }
@@ -208,9 +206,9 @@ namespace BrimeBex
                     str = str.Replace("\r", "\\P");
             }
 
-            AcadAttributeCommons.SetTextForAttribute(db, str, tran, false);
+            AcadAttributeCommons.SetTextForAttribute(attref, str, tran, false);
 
-            this.LoadFromAttributeReference(db);
+            this.LoadFromAttributeReference(attref);
             ChangeApplied();
             if (mCell != null) { this.mCell.Value = Value; }
         }
@@ -503,7 +501,6 @@ namespace BrimeBex
         public override void Apply(AttData att2, AcadDrawing mDwg, UnlockLayer unlockL, AcadBlockReference abref2 = null)
         {
             abref2.BlockReference.UpgradeOpen();
-            Point3d ins_pt = abref2.BlockReference.Position;
 
             abref2.GetDynProp(BrefData.TagFromDynamicProp(this.tag), this.Value);
 

@@ -27,15 +27,15 @@ namespace BrimeBex
 
         public void ReInit(AcadDrawing mDwg)
         {
-            BlockTableRecord x = (BlockTableRecord)Commons2.Handent(this.handle.ToString(), mDwg);
-            if (x == null) { return; }
+            BlockTableRecord btr = (BlockTableRecord)Commons2.Handent(this.handle.ToString(), mDwg);
+            if (btr == null) { return; }
 
-            if (this.BlockName != x.Name)
+            if (this.BlockName != btr.Name)
             {
-                this.parent.LogMessage("Different block name detected: " + BlockName + " >>> " + x.Name);
+                this.parent.LogMessage("Different block name detected: " + BlockName + " >>> " + btr.Name);
             }
 
-            AcadBlock bdef = new AcadBlock(x, mDwg);
+            AcadBlock bdef = new AcadBlock(btr, mDwg);
 
             this.BlockName = bdef.Block.Name;
             this.EffectiveName = bdef.EffectiveName();
@@ -95,9 +95,7 @@ namespace BrimeBex
                 if (ss_ObjIds == null || objId.ObjectClass.DxfName == "INSERT")
                 {
                     if (dgvAttributesSpreadsheet.Canceled) { break; }
-                    Entity e;
-                    e = (Entity)tran.GetObject(objId, OpenMode.ForRead);
-                    BlockReference bRef = (BlockReference)e;
+                    BlockReference bRef = (BlockReference)tran.GetObject(objId, OpenMode.ForRead);
 
                     AcadBlockReference bref = new AcadBlockReference(bRef, mDwg);
                     BrefData brefD = null;

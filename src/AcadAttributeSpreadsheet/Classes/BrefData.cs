@@ -38,7 +38,7 @@ namespace BrimeBex
 
         internal void ResetHandle(Handle newHandle)
         {
-            this.SetSource((BrefData)null);
+            this.SetSource(null);
             this.handle = newHandle;
         }
 
@@ -185,26 +185,26 @@ namespace BrimeBex
                 List<string> tg = new List<string>();
                 AttData att;
                 string tagUpper;
-                foreach (ObjectId r in attc)
+                foreach (ObjectId attId in attc)
                 {
-                    if (!r.IsErased)
+                    if (!attId.IsErased)
                     {
-                        AttributeReference arff;
-                        arff = (AttributeReference)tran.GetObject(r, OpenMode.ForRead);
+                        AttributeReference attref;
+                        attref = (AttributeReference)tran.GetObject(attId, OpenMode.ForRead);
 
-                        var att3 = AcadAttributeCommons.FindAttributeDef(arff, abref.BlockReference, dwg);
+                        var attdef = AcadAttributeCommons.FindAttributeDef(attref, abref.BlockReference, dwg);
                         
 
 
-                        tagUpper = arff.Tag.ToUpper();
+                        tagUpper = attref.Tag.ToUpper();
                         int n = 0;
                         tg.Add(tagUpper);
                         foreach (string t in tg) { if (t == tagUpper) { n++; } }
-                        if (att3 == null)
-                        { att = new AttData(arff, this, n, ""); }
+                        if (attdef == null)
+                        { att = new AttData(attref, this, n, ""); }
                         else
                         {
-                            att = new AttData(arff, this, n, att3.Prompt);
+                            att = new AttData(attref, this, n, attdef.Prompt);
                         }
 
                         if (j == 1)
@@ -312,7 +312,7 @@ namespace BrimeBex
 
         public IEnumerator GetEnumerator()
         {
-            return ((IEnumerable)this.attDatas).GetEnumerator();
+            return this.attDatas.GetEnumerator();
         }
     }
 }
