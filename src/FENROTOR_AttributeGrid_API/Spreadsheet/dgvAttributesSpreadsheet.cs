@@ -524,7 +524,7 @@ namespace BrimeBex
             // Load Attribute from Database
             canceled = false;
             MessageBoxX.Lock(false);
-            MessageBoxX.Title = (AcadAttributeCommons.MessageBoxTitle);
+            MessageBoxX.Title = AcadAttributeCommons.MessageBoxTitle;
 
             firstrow = -1;
             foreach (var dwgpath in listDwgs)
@@ -541,7 +541,7 @@ namespace BrimeBex
                 {
                     ForwardLog("", false);
                     ForwardLog("Open Drawing:", false);
-                    ForwardLog((dwgpath), false);
+                    ForwardLog(dwgpath, false);
                     ForwardLog("", false);
 
                     StepProgress();
@@ -581,9 +581,9 @@ namespace BrimeBex
                         }
                     }
                 }
-                catch (Exception w)
+                catch (Exception ex)
                 {
-                    string msg = "Error when working with Drawing: " + dwgpath + Environment.NewLine + "Error: " + w.Message;
+                    string msg = "Error when working with Drawing: " + dwgpath + Environment.NewLine + "Error: " + ex.Message;
                     ForwardLog(msg, true);
                     MessageBoxX.Show(msg, false);
                 }
@@ -700,49 +700,49 @@ namespace BrimeBex
         {
             if (string.IsNullOrEmpty(saveWidths))
                 return;
-            string[] a = BrimeBex.dgvAttributesSpreadsheet.columnWidths.Split(';');
+            string[] saved = BrimeBex.dgvAttributesSpreadsheet.columnWidths.Split(';');
 
-            MergeColumnWidths(ref saveWidths, a);
+            MergeColumnWidths(ref saveWidths, saved);
 
             BrimeBex.dgvAttributesSpreadsheet.columnWidths = saveWidths;
         }
 
-        private static void MergeColumnWidths(ref string e, string[] x, List<string> y = null)
+        private static void MergeColumnWidths(ref string widths, string[] savedWidths, List<string> colnames = null)
         {
-            if (y == null)
+            if (colnames == null)
             {
-                y = new List<string>();
-                foreach (string v in e.Split(';'))
+                colnames = new List<string>();
+                foreach (string entry in widths.Split(';'))
                 {
-                    string k;
-                    int a = v.IndexOf("=");
-                    if (a > 0)
-                        k = v.Substring(0, a).Trim();
+                    string colname;
+                    int eq = entry.IndexOf("=");
+                    if (eq > 0)
+                        colname = entry.Substring(0, eq).Trim();
                     else
-                        k = v;
-                    if (!string.IsNullOrEmpty(k))
+                        colname = entry;
+                    if (!string.IsNullOrEmpty(colname))
                     {
-                        k = k.ToUpper();
-                        y.Add(k);
+                        colname = colname.ToUpper();
+                        colnames.Add(colname);
                     }
                 }
             }
-            if (x != null)
+            if (savedWidths != null)
             {
-                foreach (string c in x)
+                foreach (string saved in savedWidths)
                 {
-                    string d;
-                    int w = c.IndexOf("=");
-                    if (w > 0)
-                        d = c.Substring(0, w).Trim();
+                    string savedname;
+                    int eq = saved.IndexOf("=");
+                    if (eq > 0)
+                        savedname = saved.Substring(0, eq).Trim();
                     else
-                        d = c;
-                    if (!string.IsNullOrEmpty(d))
+                        savedname = saved;
+                    if (!string.IsNullOrEmpty(savedname))
                     {
-                        d = d.ToUpper();
-                        if (!y.Contains(d))
+                        savedname = savedname.ToUpper();
+                        if (!colnames.Contains(savedname))
                         {
-                            e += c + ";";
+                            widths += saved + ";";
                         }
                     }
                 }
@@ -752,17 +752,17 @@ namespace BrimeBex
         private void SaveColumnWidths()
         {
             List<string> newcolnames = new List<string>();
-            string v = CurrentColWidths(ref newcolnames);
+            string widths = CurrentColWidths(ref newcolnames);
             if (BrimeBex.dgvAttributesSpreadsheet.columnWidths == null)
             {
-                BrimeBex.dgvAttributesSpreadsheet.columnWidths = v;
+                BrimeBex.dgvAttributesSpreadsheet.columnWidths = widths;
                 return;
             }
             else
             {
-                string[] a = BrimeBex.dgvAttributesSpreadsheet.columnWidths.Split(';');
-                MergeColumnWidths(ref v, a, newcolnames);
-                BrimeBex.dgvAttributesSpreadsheet.columnWidths = v;
+                string[] saved = BrimeBex.dgvAttributesSpreadsheet.columnWidths.Split(';');
+                MergeColumnWidths(ref widths, saved, newcolnames);
+                BrimeBex.dgvAttributesSpreadsheet.columnWidths = widths;
             }
         }
 
@@ -771,33 +771,33 @@ namespace BrimeBex
             DataGridView.ColumnWidthChanged -= OnColumnWidthChanged;
             try
             {
-                string[] a = BrimeBex.dgvAttributesSpreadsheet.columnWidths.Split(';');
-                for (int i = 0; i < a.Length - 1; i++)
+                string[] entries = BrimeBex.dgvAttributesSpreadsheet.columnWidths.Split(';');
+                for (int i = 0; i < entries.Length - 1; i++)
                 {
                     try
                     {
-                        int x = 0;
-                        string v = a[i];
-                        int j = v.IndexOf("=");
-                        if (j >= 0)
+                        int width = 0;
+                        string entry = entries[i];
+                        int eq = entry.IndexOf("=");
+                        if (eq >= 0)
                         {
-                            string c = v.Substring(0, j).Trim();
-                            x = Convert.ToInt16(v.Substring(j + 1).Trim());
-                            DataGridViewColumn col = DataGridView.Columns[c];
+                            string colname = entry.Substring(0, eq).Trim();
+                            width = Convert.ToInt16(entry.Substring(eq + 1).Trim());
+                            DataGridViewColumn col = DataGridView.Columns[colname];
                             if (col != null)
                             {
-                                col.Visible = x > 0;
+                                col.Visible = width > 0;
                                 if (col.Name.StartsWith("*"))
                                 {
                                     col.Visible = true;
                                 }
-                                col.Width = Math.Abs(x);
+                                col.Width = Math.Abs(width);
                             }
                         }
                         else
                         {
-                            x = Convert.ToInt16(a[i]);
-                            if (x > 0) DataGridView.Columns[i].Width = x;
+                            width = Convert.ToInt16(entries[i]);
+                            if (width > 0) DataGridView.Columns[i].Width = width;
                         }
                     }
                     catch
@@ -874,15 +874,15 @@ namespace BrimeBex
         private void MergeColumns(List<string> tagstring, List<string> prompts)
         {
             int i = 0;
-            foreach (string prompt in tagstring)
+            foreach (string tag in tagstring)
             {
-                string colname = prompt;
+                string colname = tag;
 
-                if (DataGridView.Columns.Contains(prompt) == false)
+                if (DataGridView.Columns.Contains(tag) == false)
                 {
-                    int newcol = DataGridView.Columns.Add(prompt, colname);
+                    int newcol = DataGridView.Columns.Add(tag, colname);
                     DataGridViewColumn col = DataGridView.Columns[newcol];
-                    if (ColIsDynPropOrPosition(prompt))
+                    if (ColIsDynPropOrPosition(tag))
                     {
                         //Dynamic Properties  columns
                         colname = colname.Substring(2);
@@ -894,22 +894,22 @@ namespace BrimeBex
                             col.HeaderText += Environment.NewLine + PromptOfDynProp;
                         }
                     }
-                    else if (ColIsConst(prompt))
+                    else if (ColIsConst(tag))
                     {
                         col.ReadOnly = true;
-                        col.Width = DataGridView.Columns[2].Width;
+                        col.Width = colLayoutName.Width;
                         col.HeaderText = colname.Substring(1);
                         col.DefaultCellStyle = cellstyleLocked;
                     }
                     else
                     {
                         col.ReadOnly = false;
-                        string PromptOfDynProp = prompts[i];
-                        if (PromptOfDynProp != "")
+                        string prompt = prompts[i];
+                        if (prompt != "")
                         {
-                            col.HeaderText += Environment.NewLine + "Prompt: " + PromptOfDynProp;
+                            col.HeaderText += Environment.NewLine + "Prompt: " + prompt;
                         }
-                        col.Width = (int)(DataGridView.Columns[2].Width * 1.5);
+                        col.Width = (int)(colLayoutName.Width * 1.5);
                     }
                     //Column related to NA row possibilities
                     foreach (DataGridViewRow row in DataGridView.Rows)
@@ -1022,17 +1022,17 @@ namespace BrimeBex
         /// <returns></returns>
         private DataGridViewRow AddBrefRow(BrefData bref, int rowIndex = -1)
         {
-            List<AttData> bref_attdatadict;
+            List<AttData> bref_attdatas;
             if (ATTSYNC == true)
             {
-                bref_attdatadict = bref.attDatasSynced;
+                bref_attdatas = bref.attDatasSynced;
             }
             else
             {
-                bref_attdatadict = bref.attDatas;
+                bref_attdatas = bref.attDatas;
             }
 
-            if (bref_attdatadict.Count == 0)
+            if (bref_attdatas.Count == 0)
             {
                 return null;
             }
@@ -1070,7 +1070,7 @@ namespace BrimeBex
             newrow.Cells[colLayoutName.Index].Value = bref.layout;
             if (! (bref.layout.Contains("(")))
             {
-                newrow.Cells[2].ToolTipText = "This block is a nested in side an owner block names " + bref.layout;
+                newrow.Cells[colLayoutName.Index].ToolTipText = "This block is a nested in side an owner block names " + bref.layout;
             }
 
             newrow.Cells[colHandle.Index].Style = cellstyleLocked;
@@ -1100,7 +1100,7 @@ namespace BrimeBex
                 else
                 {
                     AttData attdata_temp = null;
-                    foreach (AttData att in bref_attdatadict)
+                    foreach (AttData att in bref_attdatas)
                     {
                         if (att.TagFull() == col.Name)
                         {
@@ -1168,7 +1168,7 @@ namespace BrimeBex
             {
                 if (row.Index > 0)//not starting row
                 {
-                    string st = row.Cells[1].Tag.ToString();
+                    string st = row.Cells[colDrawingName.Index].Tag.ToString();
                     if (!(result.Contains(st)))
                         result.Add(st);
                 }
@@ -1222,16 +1222,16 @@ namespace BrimeBex
             }            
             if (asktoconfirm)
             {
-                OptionSelectForm v = new OptionSelectForm();
-                v.ShowDialog();
-                if (v.DialogResult == DialogResult.Cancel)
+                OptionSelectForm optionForm = new OptionSelectForm();
+                optionForm.ShowDialog();
+                if (optionForm.DialogResult == DialogResult.Cancel)
                 {
                     this.logHandler("*Cancel*", true);
                     return false;
                 }
                 else
                 {
-                    confirm = (v.DialogResult == DialogResult.Yes);
+                    confirm = (optionForm.DialogResult == DialogResult.Yes);
                 }
             }
 
@@ -1274,7 +1274,7 @@ namespace BrimeBex
 
             if (fixResult != "")
             {
-                MessageBox.Show("Errors occured:" + fixResult, (AcadAttributeCommons.MessageBoxTitle));
+                MessageBox.Show("Errors occured:" + fixResult, AcadAttributeCommons.MessageBoxTitle);
             }
 
             if (canceled)
@@ -1349,7 +1349,7 @@ namespace BrimeBex
                 if (row.Index > 0)
                 {
                     if (row.Cells["*Handle Text"].Value.ToString() == bref.Handle.ToString() &&
-                        row.Cells[1].Tag.ToString() == dwgPath)
+                        row.Cells[colDrawingName.Index].Tag.ToString() == dwgPath)
                     {
                         return row;
                     }
@@ -1367,9 +1367,9 @@ namespace BrimeBex
         /// <remarks></remarks>
         public void GetBrefOnRow(DataGridViewRow selectedrow, ref string dwgPath, ref string Handle)
         {
-            dwgPath = (selectedrow.Cells[1].Tag).ToString();
+            dwgPath = selectedrow.Cells[colDrawingName.Index].Tag.ToString();
 
-            Handle = (selectedrow.Cells["*Handle Text"].Value).ToString();
+            Handle = selectedrow.Cells["*Handle Text"].Value.ToString();
         }
 
         public BrefData GetBrefDataOnRow(DataGridViewRow selectedrow)
@@ -1575,8 +1575,7 @@ namespace BrimeBex
             }
             else
             {
-                int prec = 16;
-                prec = PrecisionToImperialPrecision(Precision);
+                int prec = PrecisionToImperialPrecision(Precision);
                 return Commons4.LengthToArchitecture(Value, blnUnitTagOn:true, blnSpaceBetweenUnits: true, iPrecision: prec, Tolerant:true);
             }
 
@@ -1812,8 +1811,8 @@ namespace BrimeBex
                 SelectObjectsDialog selectdialog = new SelectObjectsDialog();
                 selectdialog.Title = "Select A Value";
                 selectdialog.PopulateItems(attdata.AllowedValues);
-                selectdialog.MultiSelect = (false);
-                selectdialog.SelectItem = (attdata.Value);
+                selectdialog.MultiSelect = false;
+                selectdialog.SelectItem = attdata.Value;
                 if (selectdialog.MyForm.ShowDialog(DataGridView.FindForm()) == System.Windows.Forms.DialogResult.OK)
                 {
                     _datagridview_cell_on_beginedit.Value = selectdialog.SelectItem;
@@ -1831,8 +1830,8 @@ namespace BrimeBex
             {
                 e.Cancel = true;
                 var field_format_editor = new AttributeEditorForm();
-                Nullable<DialogResult> result2 = field_format_editor.EditAttribute(special, attdata, ((Control)DataGridView).FindForm());
-                if (result2 == DialogResult.OK)
+                DialogResult result = field_format_editor.EditAttribute(special, attdata, DataGridView.FindForm());
+                if (result == DialogResult.OK)
                 {
                     string temp_string = field_format_editor.GetEditedText();
                     temp_string = temp_string.Replace(Environment.NewLine, "\r");
@@ -1842,7 +1841,7 @@ namespace BrimeBex
                     ResizeRow(_datagridview_cell_on_beginedit.OwningRow);
 
                 }
-                ((Control)this.DataGridView).ContextMenuStrip.Enabled = true;
+                this.DataGridView.ContextMenuStrip.Enabled = true;
                 return;
             }
         }
@@ -2111,7 +2110,7 @@ namespace BrimeBex
             ZebraThis();
 
             SetFilter();
-            DataGridView.Columns[3].Frozen = (true);//last column used to be Frozen
+            DataGridView.Columns[3].Frozen = true;//last column used to be Frozen
 
             FilterNAColumns();
             UpdateFilterStatus();
