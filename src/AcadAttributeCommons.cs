@@ -45,9 +45,9 @@ namespace BrimeBex
                     MText.NonBreakSpace ,
                     MText.StrikethroughOn };
             }
-            foreach (string var in _TextStringFormatCodes)
+            foreach (string code in _TextStringFormatCodes)
             {
-                if (textstring.Contains(var))
+                if (textstring.Contains(code))
                     return true;
             }
             return false;

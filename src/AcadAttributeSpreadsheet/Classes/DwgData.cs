@@ -368,14 +368,14 @@ namespace BrimeBex
         {
             
             List<string> attributeStrings=new List<string>();
-            List<string> promptStrings = new List<string>();
+            List<string> codeStrings = new List<string>();
             ObjectId blockId = ObjectId.Null;
-            var attributeIds = AcadAttributeCommons.GetMLeaderAttributes(mLeader, tr, ref blockId, attributeStrings, promptStrings);
+            var attributeIds = AcadAttributeCommons.GetMLeaderAttributes(mLeader, tr, ref blockId, attributeStrings, codeStrings);
             if (attributeIds != null && attributeIds.Count > 0)
             { 
                 BlockTableRecord block = tr.GetObject(blockId, OpenMode.ForRead) as BlockTableRecord;
                 if (!BdefDataCollection.ContainsKey(block.Name)) return;
-                var mleaderBref = new BrefData(BdefDataCollection[block.Name], mLeader, attributeIds, attributeStrings, tr, promptStrings);
+                var mleaderBref = new BrefData(BdefDataCollection[block.Name], mLeader, attributeIds, attributeStrings, tr, codeStrings);
                 mleaderBrefs.Add(mleaderBref);
             }
         }
